@@ -60,7 +60,7 @@ public sealed class LicenseClient : IDisposable
             prefix,
             appVersion,
             secureStorage ?? SecureStorageFactory.Create(),
-            serviceUri ?? new Uri("https://license-portal.example/"),
+            serviceUri ?? new Uri(Environment.GetEnvironmentVariable("LICENSING_CORE_SERVICE_URL") ?? "https://license-portal.example/"),
             httpMessageHandler);
         // ActivationCode and every payload read _state, so it has to be loaded and saved before
         // the client is returned.

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using WelteTix;
-using KarterPro.Desktop.Localization;
+using MeltaTia.Desktop.Localization;
 
 namespace WelteTix;
 
@@ -109,7 +109,7 @@ public class Form1 : Form
         await RefreshLicenseWithRetryAsync();
         if (MarketFinderLicenseGate.RequiresActivation)
         {
-            using var dialog = new LicenseDialog(ui.LanguageCode, required: true);
+            using var dialog = new LicenseDialog(ui.LanguageCode, closeWhenValidated: true);
             dialog.ShowDialog(this);
             UpdateLicenseMenu();
         }
@@ -233,7 +233,7 @@ public class Form1 : Form
             return;
         }
 
-        using var dialog = new LicenseDialog(ui.LanguageCode, required: false);
+        using var dialog = new LicenseDialog(ui.LanguageCode, closeWhenValidated: false);
         dialog.ShowDialog(this);
         UpdateLicenseMenu();
     }

@@ -20,9 +20,9 @@ internal static class MarketFinderLicenseGate
     static LicenseClient? client;
     static ProtectedSession? session;
     static DateTimeOffset lastValidationUtc;
-    static readonly HttpClient Api = new()
+    internal static readonly HttpClient Api = new()
     {
-        BaseAddress = new Uri("https://licensing.example/"),
+        BaseAddress = new Uri(Environment.GetEnvironmentVariable("MARKETFINDER_LICENSING_URL") ?? "https://licensing.example/"),
         Timeout = TimeSpan.FromSeconds(15)
     };
 
@@ -199,7 +199,7 @@ internal static class MarketFinderLicenseGate
         if (result.BalanceAfter.HasValue) SetTokenBalance(result.BalanceAfter.Value);
     }
 
-    static async Task<T?> ReadAsync<T>(HttpResponseMessage response, CancellationToken cancellationToken)
+    internal static async Task<T?> ReadAsync<T>(HttpResponseMessage response, CancellationToken cancellationToken)
     {
         try
         {

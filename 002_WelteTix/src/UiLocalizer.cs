@@ -406,4 +406,12 @@ namespace WelteTix
             return "en";
         }
     }
+
+    /// <summary>
+    /// One entry of the language list; the language ComboBox shows its name.
+    /// </summary>
+    internal sealed record UiLanguage(string Code, string Name)
+    {
+        public override string ToString() => Name;
+    }
 }

@@ -18,7 +18,7 @@ internal static class UpdateService
 {
     private const string Product = "market-finder";
     private const string Platform = "win-x64";
-    private static readonly Uri ServiceUri = new("https://updates.fabrikam.example/");
+    private static readonly Uri ServiceUri = new(Environment.GetEnvironmentVariable("MARKETFINDER_UPDATE_URL") ?? "https://updates.fabrikam.example/");
     private static readonly HttpClient Http = new()
     {
         BaseAddress = ServiceUri,
@@ -70,9 +70,9 @@ internal static class UpdateService
             using (var response = await Http.GetAsync(update.DownloadUri, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false))
             {
                 response.EnsureSuccessStatusCode();
-                await using var input = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+                using var input = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
                 // CreateNew cannot clash here because operationRoot is a fresh GUID directory.
-                await using var output = new FileStream(archivePath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81_920, useAsync: true);
+                using var output = new FileStream(archivePath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81_920, useAsync: true);
                 await input.CopyToAsync(output, cancellationToken).ConfigureAwait(false);
             }
 
@@ -81,7 +81,7 @@ internal static class UpdateService
                 throw new InvalidDataException("update_size_mismatch");
 
             string actualHash;
-            await using (var archiveStream = File.OpenRead(archivePath))
+            using (var archiveStream = File.OpenRead(archivePath))
                 actualHash = Convert.ToHexString(await SHA256.HashDataAsync(archiveStream, cancellationToken)).ToLowerInvariant();
             // Both sides are lowercase hex: Convert.ToHexString returns uppercase, and CheckAsync
             // lowercases the expected value.
