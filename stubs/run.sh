@@ -54,7 +54,7 @@ export POWERSHELL_STANDIN_LOG="$state/powershell.exe.log"
 export PATH="$root/stubs/bin:$PATH"
 
 if [ "$mode" = test ]; then
-  dotnet test "$root/tests/MarketFinder.Tests" -nologo
+  dotnet test "$root/tests/MarketFinder.Tests" -nologo "${@:2}"
 else
   mono "$app/MarketFinder.exe"
 fi
