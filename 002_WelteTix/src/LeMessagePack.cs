@@ -105,8 +105,8 @@ internal sealed class LeMessagePackReader(byte[] data, int offset)
 }
 
 /// <summary>
-/// Writes what LeMessagePackReader reads: typed numbers in their own format, a long in its
-/// shortest form, and strings, bin, arrays and maps with the shortest length header.
+/// Writes what LeMessagePackReader reads: typed numbers in their own format, and a long, a string,
+/// bin, an array or a map in its shortest form, as MessagePack writers give them.
 /// </summary>
 internal static class LeMessagePackWriter
 {
