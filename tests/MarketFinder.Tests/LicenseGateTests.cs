@@ -8,8 +8,6 @@ namespace MarketFinder.Tests;
 /// </summary>
 public class LicenseGateTests
 {
-    public LicenseGateTests() => Ui.WithoutMessageLoop();
-
     [Fact]
     public async Task Refresh_gives_pending_and_asks_for_activation()
     {

@@ -48,45 +48,79 @@ internal sealed class MemoryStorage : ISecureStorage
 
 internal static class Ui
 {
-    /// <summary>
-    /// For forms that are built but not shown: their awaits then go on without a message loop.
-    /// </summary>
-    public static void WithoutMessageLoop() => WindowsFormsSynchronizationContext.AutoInstall = false;
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = [];
 
     /// <summary>
-    /// Runs the form in its own message loop. tick runs on the UI thread every 100 ms, also inside
-    /// modal dialogs, until it returns true or the time is up; then the form closes.
+    /// Mono posts every WinForms await to the thread that built the first synchronization context,
+    /// so one thread, started before any test, runs all windows; forms built elsewhere install none.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Start()
+    {
+        using var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            // The first use of the type builds Mono's posting control, on this thread.
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            ready.Set();
+            foreach (var action in Work.GetConsumingEnumerable()) action();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+    }
+
+    /// <summary>
+    /// Shows the form on the window thread. tick runs there every 100 ms, also inside modal
+    /// dialogs, until it returns true or the time is up; then the dialogs close, and the form once
+    /// none is left. A modal dialog must be opened outside tick (BeginInvoke), since a timer does
+    /// not tick again while its handler runs.
     /// </summary>
     public static void Run(Func<Form> createForm, Func<Form, bool> tick, int timeoutSeconds = 60)
     {
         Exception? error = null;
-        var thread = new Thread(() =>
+        using var done = new ManualResetEventSlim();
+        Work.Add(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            var form = createForm();
-            var started = DateTime.Now;
-            var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += (_, _) =>
+            try
             {
-                try
+                using var form = createForm();
+                var started = DateTime.Now;
+                var finished = false;
+                using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+                timer.Tick += (_, _) =>
                 {
-                    if (!tick(form) && (DateTime.Now - started).TotalSeconds < timeoutSeconds) return;
-                }
-                catch (Exception e)
-                {
-                    error = e;
-                }
-                timer.Stop();
-                foreach (var open in Application.OpenForms.Cast<Form>().Where(open => open != form).ToList()) open.Close();
-                form.Close();
-            };
-            timer.Start();
-            Application.Run(form);
-            timer.Dispose();
+                    if (!finished)
+                    {
+                        // The form closes at a later tick, once a dialog closed now has left its loop.
+                        try
+                        {
+                            finished = tick(form) || (DateTime.Now - started).TotalSeconds > timeoutSeconds;
+                        }
+                        catch (Exception e)
+                        {
+                            error = e;
+                            finished = true;
+                        }
+                        return;
+                    }
+                    var dialogs = Application.OpenForms.Cast<Form>().Where(open => open != form).ToList();
+                    dialogs.ForEach(dialog => dialog.Close());
+                    if (dialogs.Count > 0) return;
+                    timer.Stop();
+                    form.Close();
+                };
+                timer.Start();
+                form.ShowDialog();
+            }
+            catch (Exception e)
+            {
+                error ??= e;
+            }
+            done.Set();
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
+        done.Wait();
         if (error is not null) throw error;
     }
 
