@@ -175,4 +175,21 @@ public class MarketTests
         Assert.Equal(6, page.DevToolsCalls.Count(call => call.ParametersAsJson.Contains("mousePressed")));
         Assert.Equal(new MarketScanProgress(6, 6, 0), reports.Last());
     }
+
+    [Theory]
+    [InlineData("1, 5-7; 12", "1 5 6 7 12")]
+    [InlineData("10 – 12 3 3", "10 11 12 3")]
+    public void Kingdom_lists_take_ranges_dashes_and_repeats(string input, string expected) =>
+        Assert.Equal(expected, string.Join(" ", KingdomInputParser.Parse(input)));
+
+    [Theory]
+    [InlineData(" ;, ", "Укажите хотя бы одно королевство.")]
+    [InlineData("5-", "Некорректный номер королевства: 5-")]
+    [InlineData("1000000", "Некорректный номер королевства: 1000000")]
+    [InlineData("1-2-3", "Некорректный фрагмент: 1-2-3")]
+    [InlineData("9-3", "Диапазон 9-3 указан в обратном порядке.")]
+    [InlineData("1-101", "Диапазон 1-101 содержит больше 100 королевств.")]
+    [InlineData("1-100 200", "За один запуск можно проверить не более 100 королевств.")]
+    public void Kingdom_lists_are_refused_with_a_message(string input, string message) =>
+        Assert.Equal(message, Assert.Throws<FormatException>(() => KingdomInputParser.Parse(input)).Message);
 }
