@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Starts the stand-ins (stubs/Servers, stubs/bin/powershell.exe), the Secret Service (gnome-keyring
+# Starts the stand-ins (stubs/Servers, stubs/powershell/powershell.exe), the Secret Service (gnome-keyring
 # in its own D-Bus session) and Xvfb when there is no display, with the settings pointing at this
 # machine, then runs MarketFinder (start) or the tests (test).
 #   bash stubs/run.sh start      UPDATE_VERSION=9.9.9 offers a newer release
@@ -51,7 +51,7 @@ export MARKETFINDER_LICENSING_URL=http://localhost:5201/
 export MARKETFINDER_UPDATE_URL=https://localhost:5202/
 export REALM_SERVER_URL=http://localhost:5201/
 export POWERSHELL_STANDIN_LOG="$state/powershell.exe.log"
-export PATH="$root/stubs/bin:$PATH"
+export PATH="$root/stubs/powershell:$PATH"
 
 if [ "$mode" = test ]; then
   dotnet test "$root/tests/MarketFinder.Tests" -nologo "${@:2}"
