@@ -1,7 +1,9 @@
 // Stand-in for Microsoft.Web.WebView2.Core, for machines where the WebView2 runtime cannot run
 // (Linux/Mono). It holds only the members MarketFinder calls. There is no browser: a navigation
 // completes on a blank page, DevTools calls are answered and kept in order, and the page side
-// (PageSendRequest, PageRespond, DevToolsMethodCalled) is played by a test or an example.
+// (PageSendRequest, PageRespond, DevToolsMethodCalled) is played by a test or an example. With
+// REALM_SERVER_URL set, a loaded page also plays the game page's go-to-coordinates part (see
+// PlayGamePage).
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
@@ -100,6 +102,11 @@ public sealed class CoreWebView2
     private readonly Dictionary<string, CoreWebView2DevToolsProtocolEventReceiver> receivers = [];
     private readonly Dictionary<string, byte[]> responseBodies = [];
     private readonly List<(string Method, string ParametersAsJson)> devToolsCalls = [];
+    private static readonly HttpClient RealmClient = new();
+    private readonly string? realmServer = Environment.GetEnvironmentVariable("REALM_SERVER_URL");
+    private readonly byte[] sessionToken = Guid.NewGuid().ToByteArray().Take(12).ToArray();
+    private readonly List<int> typedNumbers = [];
+    private long seq;
 
     public CoreWebView2Settings Settings { get; } = new();
     public string Source { get; private set; } = "about:blank";
@@ -137,6 +144,7 @@ public sealed class CoreWebView2
     {
         lock (devToolsCalls) devToolsCalls.Add((methodName, parametersAsJson));
         DevToolsMethodCalled?.Invoke(methodName, parametersAsJson);
+        PlayGamePage(methodName, parametersAsJson);
         if (methodName != "Network.getResponseBody") return Task.FromResult("{}");
         var requestId = (string?)JObject.Parse(parametersAsJson)["requestId"] ?? "";
         byte[]? body;
@@ -179,6 +187,65 @@ public sealed class CoreWebView2
     /// Page side: the browser process ends.
     /// </summary>
     public void PageCrash() => ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs(CoreWebView2ProcessFailedKind.BrowserProcessExited));
+
+    /// <summary>
+    /// The game page's smallest part, on a loaded page when a realm server is set: three typed
+    /// numbers and then a click are the go-to-coordinates input, and the page asks the realm for
+    /// the map at the typed kingdom, x and y.
+    /// </summary>
+    private void PlayGamePage(string methodName, string parametersAsJson)
+    {
+        if (realmServer is null || Source == "about:blank") return;
+        var parameters = JObject.Parse(parametersAsJson);
+        if (methodName == "Input.insertText" && int.TryParse((string?)parameters["text"], out var number))
+            typedNumbers.Add(number);
+        else if (methodName == "Input.dispatchMouseEvent" && (string?)parameters["type"] == "mouseReleased" && typedNumbers.Count >= 3)
+        {
+            var (k, x, y) = (typedNumbers[typedNumbers.Count - 3], typedNumbers[typedNumbers.Count - 2], typedNumbers[typedNumbers.Count - 1]);
+            typedNumbers.Clear();
+            _ = AskRealmForMapAsync(k, x, y);
+        }
+    }
+
+    /// <summary>
+    /// One 312 request for the region under x, y: header [312, seq], payload [[region], [0], token],
+    /// seen by WebResourceRequested, posted to the realm server, and its answer announced.
+    /// </summary>
+    private async Task AskRealmForMapAsync(int k, int x, int y)
+    {
+        var requestSeq = ++seq;
+        var region = Math.Min(49, x / 20) + Math.Min(49, y / 20) * 50;
+        var uri = $"{realmServer}totalbattle.com/rubens-realm{k}/state";
+        var header = new List<byte> { 0x92 };
+        AddNumber(header, 312);
+        AddNumber(header, requestSeq);
+        var payload = new List<byte> { 0x93, 0x91 };
+        AddNumber(payload, region);
+        payload.AddRange(new byte[] { 0x91, 0x00, 0xc4, (byte)sessionToken.Length });
+        payload.AddRange(sessionToken);
+        // Frame: total length, then the length up to the end of the payload, both little-endian.
+        var length = BitConverter.GetBytes((uint)(8 + header.Count + payload.Count));
+        var body = length.Concat(length).Concat(header).Concat(payload).ToArray();
+        PageSendRequest(uri, "POST", body, new Dictionary<string, string> { ["Content-Type"] = "application/octet-stream" });
+        using var response = await RealmClient.PostAsync(uri, new ByteArrayContent(body));
+        if (response.IsSuccessStatusCode)
+            PageRespond("page-" + requestSeq, uri, await response.Content.ReadAsByteArrayAsync());
+    }
+
+    /// <summary>
+    /// A non-negative number in the shortest form the game's little-endian MessagePack has.
+    /// </summary>
+    private static void AddNumber(List<byte> output, long value)
+    {
+        if (value <= 0x7f)
+        {
+            output.Add((byte)value);
+            return;
+        }
+        var (code, size) = value <= ushort.MaxValue ? ((byte)0xcd, 2) : ((byte)0xce, 4);
+        output.Add(code);
+        output.AddRange(BitConverter.GetBytes(value).Take(size));
+    }
 
     private void RaiseDevToolsEvent(string eventName, JObject parameters) =>
         GetDevToolsProtocolEventReceiver(eventName).Raise(this, parameters.ToString());

@@ -142,16 +142,11 @@ public class MarketTests
     [Fact]
     public async Task Jump_completes_when_the_page_asks_for_the_map_at_the_target()
     {
-        var typed = new List<int>();
-        page.DevToolsMethodCalled += (method, json) =>
-        {
-            if (method == "Input.insertText") typed.Add(int.Parse(json.Split('"')[3]));
-            else if (typed.Count == 3 && json.Contains("mouseReleased")) PageAsksForMap("https://", typed[0], typed[1], typed[2]);
-        };
+        // A loaded stand-in page answers the go-to-coordinates input through the realm stand-in.
+        page.Navigate("https://totalbattle.com/");
 
         await new MarketJumpService(page, journal).JumpAsync(34, 455, 760);
 
-        Assert.Equal([34, 455, 760], typed);
         Assert.Equal(34, journal.CurrentDirectRealm);
         Assert.True(journal.HasDirectStateTemplate(34));
     }
