@@ -6,6 +6,7 @@
 // PlayGamePage).
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
+using WelteTix;
 
 namespace Microsoft.Web.WebView2.Core;
 
@@ -216,35 +217,15 @@ public sealed class CoreWebView2
         var requestSeq = ++seq;
         var region = Math.Min(49, x / 20) + Math.Min(49, y / 20) * 50;
         var uri = $"{realmServer}totalbattle.com/rubens-realm{k}/state";
-        var header = new List<byte> { 0x92 };
-        AddNumber(header, 312);
-        AddNumber(header, requestSeq);
-        var payload = new List<byte> { 0x93, 0x91 };
-        AddNumber(payload, region);
-        payload.AddRange(new byte[] { 0x91, 0x00, 0xc4, (byte)sessionToken.Length });
-        payload.AddRange(sessionToken);
+        var header = LeMessagePackWriter.Serialize(new List<object?> { 312L, requestSeq });
+        var payload = LeMessagePackWriter.Serialize(new List<object?> { new List<object?> { (long)region }, new List<object?> { 0L }, sessionToken });
         // Frame: total length, then the length up to the end of the payload, both little-endian.
-        var length = BitConverter.GetBytes((uint)(8 + header.Count + payload.Count));
+        var length = BitConverter.GetBytes((uint)(8 + header.Length + payload.Length));
         var body = length.Concat(length).Concat(header).Concat(payload).ToArray();
         PageSendRequest(uri, "POST", body, new Dictionary<string, string> { ["Content-Type"] = "application/octet-stream" });
         using var response = await RealmClient.PostAsync(uri, new ByteArrayContent(body));
         if (response.IsSuccessStatusCode)
             PageRespond("page-" + requestSeq, uri, await response.Content.ReadAsByteArrayAsync());
-    }
-
-    /// <summary>
-    /// A non-negative number in the shortest form the game's little-endian MessagePack has.
-    /// </summary>
-    private static void AddNumber(List<byte> output, long value)
-    {
-        if (value <= 0x7f)
-        {
-            output.Add((byte)value);
-            return;
-        }
-        var (code, size) = value <= ushort.MaxValue ? ((byte)0xcd, 2) : ((byte)0xce, 4);
-        output.Add(code);
-        output.AddRange(BitConverter.GetBytes(value).Take(size));
     }
 
     private void RaiseDevToolsEvent(string eventName, JObject parameters) =>
