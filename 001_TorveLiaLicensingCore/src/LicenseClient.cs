@@ -63,8 +63,17 @@ public sealed class LicenseClient : IDisposable
             serviceUri ?? new Uri(Environment.GetEnvironmentVariable("LICENSING_CORE_SERVICE_URL") ?? "https://license-portal.example/"),
             httpMessageHandler);
         // ActivationCode and every payload read _state, so it has to be loaded and saved before
-        // the client is returned.
-        await client.LoadOrCreateStateAsync(cancellationToken);
+        // the client is returned. A failure there disposes the client, as no caller holds it yet.
+        try
+        {
+            await client.LoadOrCreateStateAsync(cancellationToken);
+        }
+        catch
+        {
+            client.Dispose();
+            throw;
+        }
+
         return client;
     }
 
@@ -115,7 +124,7 @@ public sealed class LicenseClient : IDisposable
         try
         {
             using var response = await _http.PostAsJsonAsync("api/activation/status.php", BuildActivationPayload(), Json, cancellationToken);
-            var payload = await response.Content.ReadFromJsonAsync<StatusResponse>(Json, cancellationToken);
+            var payload = await ReadAsync<StatusResponse>(response, cancellationToken);
             // Only a 2xx reply with active=true counts. This is the only place that moves
             // LastSuccessfulCheckUtc, which the offline grace measures from.
             if (response.IsSuccessStatusCode && payload?.Active == true)
@@ -161,7 +170,7 @@ public sealed class LicenseClient : IDisposable
             },
             Json,
             cancellationToken);
-        var result = await response.Content.ReadFromJsonAsync<SessionResponse>(Json, cancellationToken);
+        var result = await ReadAsync<SessionResponse>(response, cancellationToken);
         if (!response.IsSuccessStatusCode
             || result?.Ok != true
             || string.IsNullOrWhiteSpace(result.SessionId)
@@ -201,10 +210,26 @@ public sealed class LicenseClient : IDisposable
     private async Task RegisterAsync(CancellationToken cancellationToken)
     {
         using var response = await _http.PostAsJsonAsync("api/activation/request.php", BuildActivationPayload(), Json, cancellationToken);
-        var payload = await response.Content.ReadFromJsonAsync<RegisterResponse>(Json, cancellationToken);
+        var payload = await ReadAsync<RegisterResponse>(response, cancellationToken);
         if (!response.IsSuccessStatusCode || payload?.Registered != true)
         {
             throw new LicenseServiceException(payload?.Error ?? "registration_failed");
+        }
+    }
+
+    /// <summary>
+    /// A body that is empty or not JSON, e.g. a gateway's error page, reads as null, so the
+    /// callers fall back to their own error codes.
+    /// </summary>
+    private static async Task<T?> ReadAsync<T>(HttpResponseMessage response, CancellationToken cancellationToken)
+    {
+        try
+        {
+            return await response.Content.ReadFromJsonAsync<T>(Json, cancellationToken);
+        }
+        catch (JsonException)
+        {
+            return default;
         }
     }
 

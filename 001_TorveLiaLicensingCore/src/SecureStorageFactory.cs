@@ -90,10 +90,21 @@ internal sealed class MacKeychainStorage(string service) : ISecureStorage
 
     public async Task SetAsync(string key, string value, CancellationToken cancellationToken = default)
     {
-        // -U updates an existing item instead of failing.
-        var result = await ProcessRunner.RunAsync("security", ["add-generic-password", "-U", "-a", key, "-s", service, "-w", value], null, cancellationToken);
+        // -U updates an existing item instead of failing. security -i reads the command from
+        // standard input, so the secret never shows in the process list.
+        var result = await ProcessRunner.RunAsync(
+            "security",
+            ["-i"],
+            $"add-generic-password -U -a {Quote(key)} -s {Quote(service)} -w {Quote(value)}\n",
+            cancellationToken);
         if (result.ExitCode != 0) throw new InvalidOperationException("Не удалось сохранить секрет в macOS Keychain.");
     }
+
+    /// <summary>
+    /// Double quotes keep a value whole on security's command line; the JSON's own quotes and
+    /// backslashes are escaped.
+    /// </summary>
+    private static string Quote(string text) => "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
     /// <summary>
     /// The exit code is ignored, so removing a missing item does not throw.

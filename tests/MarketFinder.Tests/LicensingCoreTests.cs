@@ -81,6 +81,23 @@ public class LicensingCoreTests
     }
 
     [Fact]
+    public async Task Error_pages_that_are_not_json_give_inactive_codes()
+    {
+        using var client = await CreateAsync();
+        service.Replies["api/activation/status.php"] = (HttpStatusCode.BadGateway, "<html>502 Bad Gateway</html>");
+        service.Replies["api/v2/session/open.php"] = (HttpStatusCode.BadGateway, "");
+
+        Assert.Equal("temporary_error", (await client.CheckAsync()).Status);
+        var build = new BuildIdentity("alpha-1.2.0-linux-x64", "1.2.0", "linux", "x64", new string('a', 64));
+        Assert.Equal("session_failed", (await Assert.ThrowsAsync<LicenseServiceException>(() => client.OpenProtectedSessionAsync(build))).Code);
+
+        service.Replies["api/activation/request.php"] = (HttpStatusCode.BadGateway, "<html>502 Bad Gateway</html>");
+        var snapshot = await client.InitializeAsync();
+        Assert.False(snapshot.Active);
+        Assert.Equal("registration_failed", snapshot.Status);
+    }
+
+    [Fact]
     public async Task Offline_grace_lasts_one_hour_after_the_last_success()
     {
         using (var client = await CreateAsync())
