@@ -424,7 +424,7 @@ markerPanel.Controls.Add(new Label { Name = "TestOnlyLabel", Text = ui.T("testOn
             {
                 scanProgress.Value = 100;
                 Reload();
-                status.Text = $"Готово. Проверено королевств: {completedRealms}. Найдено бирж: {foundTotal}.";
+                status.Text = ui.T("done", string.Join(", K", realms), foundTotal);
             }
         }
         catch (OperationCanceledException)

@@ -108,8 +108,8 @@ internal static class UpdateService
                 CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Hidden,
             };
-            if (Process.Start(startInfo) is null)
-                throw new InvalidOperationException("update_launcher_failed");
+            // Disposing releases only this process's handle; the updater keeps running.
+            using var updater = Process.Start(startInfo) ?? throw new InvalidOperationException("update_launcher_failed");
         }
         catch
         {
