@@ -329,7 +329,6 @@ markerPanel.Controls.Add(new Label { Name = "TestOnlyLabel", Text = ui.T("testOn
         scanProgress.Value = 0;
         SearchAuthorization? authorization = null;
         var operationStarted = false;
-        var completedRealms = 0;
         var foundTotal = 0;
         try
         {
@@ -411,7 +410,6 @@ markerPanel.Controls.Add(new Label { Name = "TestOnlyLabel", Text = ui.T("testOn
                 // realm a second time.
                 authorization = null;
                 operationStarted = false;
-                completedRealms++;
                 foundTotal += foundInCurrentScan;
                 // The form may have closed during the scan, and UI updates are skipped then.
                 if (CanUpdateUi)
