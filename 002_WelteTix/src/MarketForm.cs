@@ -24,24 +24,24 @@ internal sealed class MarketForm : Form
     private readonly NumericUpDown dragWaitBox;
     private readonly TextBox kingdomBox;
     private readonly Button startDirect;
-private readonly Button startDrag;
-private readonly Button stopScan;
-private readonly NumericUpDown markerKBox;
-private readonly NumericUpDown markerXBox;
-private readonly NumericUpDown markerYBox;
-private readonly Button saveCoordinateMarker;
-private readonly Button clearMarketsButton;
-private readonly Button clearRealmsButton;
-private readonly UiLocalizer ui;
-private readonly ComboBox languageBox;
+    private readonly Button startDrag;
+    private readonly Button stopScan;
+    private readonly NumericUpDown markerKBox;
+    private readonly NumericUpDown markerXBox;
+    private readonly NumericUpDown markerYBox;
+    private readonly Button saveCoordinateMarker;
+    private readonly Button clearMarketsButton;
+    private readonly Button clearRealmsButton;
+    private readonly UiLocalizer ui;
+    private readonly ComboBox languageBox;
     private FlowLayoutPanel? adminDragPanel;
     private FlowLayoutPanel? adminMarkerPanel;
     private int jumpColumnIndex;
     private int linkColumnIndex;
     private bool restoringSettings;
     private bool jumpInProgress;
-private bool closing;
-private string savedKingdom = string.Empty;
+    private bool closing;
+    private string savedKingdom = string.Empty;
 
     /// <summary>
     /// The three services share one browser core and one journal, so a jump made here changes the
@@ -215,32 +215,32 @@ private string savedKingdom = string.Empty;
         stepBox = new NumericUpDown { Minimum = 100, Maximum = 1200, Increment = 50, Value = 500, Width = 65 }; dragPanel.Controls.Add(stepBox);
         dragPanel.Controls.Add(new Label { Name = "DragDelayLabel", Text = ui.T("delay"), AutoSize = true, Padding = new Padding(3, 7, 0, 0) });
         dragWaitBox = new NumericUpDown { Minimum = 300, Maximum = 10000, Increment = 100, Value = 1200, Width = 70 }; dragPanel.Controls.Add(dragWaitBox);
-startDrag = new Button { Text = ui.T("slowScan"), AutoSize = true };
-startDrag.Click += async (_, _) => await StartDragScanAsync();
-dragPanel.Controls.Add(startDrag);
+        startDrag = new Button { Text = ui.T("slowScan"), AutoSize = true };
+        startDrag.Click += async (_, _) => await StartDragScanAsync();
+        dragPanel.Controls.Add(startDrag);
 
-var markerPanel = new FlowLayoutPanel
-{
-    Dock = DockStyle.Top,
-    Height = 50,
-    Padding = new Padding(8, 5, 8, 5),
-    FlowDirection = FlowDirection.LeftToRight,
-    WrapContents = false,
-    BackColor = Color.FromArgb(250, 248, 232)
-};
-adminMarkerPanel = markerPanel;
-markerPanel.Visible = false;
-markerPanel.Controls.Add(new Label { Name = "TestMarketLabel", Text = ui.T("testMarket"), AutoSize = true, Font = new Font(Font, FontStyle.Bold), Padding = new Padding(0, 7, 6, 0) });
-markerPanel.Controls.Add(new Label { Text = "K", AutoSize = true, Padding = new Padding(0, 7, 0, 0) });
-markerKBox = new NumericUpDown { Minimum = 1, Maximum = 5000, Width = 68 }; markerPanel.Controls.Add(markerKBox);
-markerPanel.Controls.Add(new Label { Text = "X", AutoSize = true, Padding = new Padding(4, 7, 0, 0) });
-markerXBox = new NumericUpDown { Minimum = 0, Maximum = 5000, Width = 68 }; markerPanel.Controls.Add(markerXBox);
-markerPanel.Controls.Add(new Label { Text = "Y", AutoSize = true, Padding = new Padding(4, 7, 0, 0) });
-markerYBox = new NumericUpDown { Minimum = 0, Maximum = 5000, Width = 68 }; markerPanel.Controls.Add(markerYBox);
-saveCoordinateMarker = new Button { Text = ui.T("addTest"), AutoSize = true };
-saveCoordinateMarker.Click += (_, _) => AddTestMarket();
-markerPanel.Controls.Add(saveCoordinateMarker);
-markerPanel.Controls.Add(new Label { Name = "TestOnlyLabel", Text = ui.T("testOnly"), AutoSize = true, Padding = new Padding(8, 7, 0, 0) });
+        var markerPanel = new FlowLayoutPanel
+        {
+            Dock = DockStyle.Top,
+            Height = 50,
+            Padding = new Padding(8, 5, 8, 5),
+            FlowDirection = FlowDirection.LeftToRight,
+            WrapContents = false,
+            BackColor = Color.FromArgb(250, 248, 232)
+        };
+        adminMarkerPanel = markerPanel;
+        markerPanel.Visible = false;
+        markerPanel.Controls.Add(new Label { Name = "TestMarketLabel", Text = ui.T("testMarket"), AutoSize = true, Font = new Font(Font, FontStyle.Bold), Padding = new Padding(0, 7, 6, 0) });
+        markerPanel.Controls.Add(new Label { Text = "K", AutoSize = true, Padding = new Padding(0, 7, 0, 0) });
+        markerKBox = new NumericUpDown { Minimum = 1, Maximum = 5000, Width = 68 }; markerPanel.Controls.Add(markerKBox);
+        markerPanel.Controls.Add(new Label { Text = "X", AutoSize = true, Padding = new Padding(4, 7, 0, 0) });
+        markerXBox = new NumericUpDown { Minimum = 0, Maximum = 5000, Width = 68 }; markerPanel.Controls.Add(markerXBox);
+        markerPanel.Controls.Add(new Label { Text = "Y", AutoSize = true, Padding = new Padding(4, 7, 0, 0) });
+        markerYBox = new NumericUpDown { Minimum = 0, Maximum = 5000, Width = 68 }; markerPanel.Controls.Add(markerYBox);
+        saveCoordinateMarker = new Button { Text = ui.T("addTest"), AutoSize = true };
+        saveCoordinateMarker.Click += (_, _) => AddTestMarket();
+        markerPanel.Controls.Add(saveCoordinateMarker);
+        markerPanel.Controls.Add(new Label { Name = "TestOnlyLabel", Text = ui.T("testOnly"), AutoSize = true, Padding = new Padding(8, 7, 0, 0) });
 
         grid = new DataGridView
         {
