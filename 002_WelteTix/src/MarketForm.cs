@@ -139,11 +139,11 @@ internal sealed class MarketForm : Form
             // Separators allowed between kingdoms: comma, semicolon, whitespace and the ASCII and
             // Unicode dash variants. Control characters stay allowed so Backspace and clipboard
             // shortcuts still work.
-            var isLocalisedDash = e.KeyChar is ',' or ';' or '-' or '‐' or '‑' or '‒' or '–' or '—' or '−';
+            var isSeparator = e.KeyChar is ',' or ';' or '-' or '‐' or '‑' or '‒' or '–' or '—' or '−';
             if (!char.IsControl(e.KeyChar)
                 && !char.IsDigit(e.KeyChar)
                 && !char.IsWhiteSpace(e.KeyChar)
-                && !isLocalisedDash)
+                && !isSeparator)
             {
                 // Marking the key handled drops any other typed character before it reaches the
                 // box.
@@ -402,15 +402,14 @@ internal sealed class MarketForm : Form
                     }
                 });
 
-                var foundInCurrentScan = found;
                 // If this report throws, the catch still holds this authorization with
                 // operationStarted true and reports cancelled_after_start for the realm.
-                await MarketFinderLicenseGate.UpdateOperationAsync(authorization, "completed", foundInCurrentScan);
+                await MarketFinderLicenseGate.UpdateOperationAsync(authorization, "completed", found);
                 // Cleared right after the completed report so a later failure cannot report this
                 // realm a second time.
                 authorization = null;
                 operationStarted = false;
-                foundTotal += foundInCurrentScan;
+                foundTotal += found;
                 // The form may have closed during the scan, and UI updates are skipped then.
                 if (CanUpdateUi)
                 {
@@ -586,8 +585,7 @@ internal sealed class MarketForm : Form
         // Setting kingdomBox.Text raises TextChanged, which also saves this kingdom as the search
         // setting.
         dataJournal.AddTestMarket(k, x, y);
-        var kText = k.ToString();
-        kingdomBox.Text = kText;
+        kingdomBox.Text = k.ToString();
         status.Text = ui.T("testAdded", k, x, y);
         Reload(overwriteStatus: false);
     }
@@ -661,8 +659,7 @@ internal sealed class MarketForm : Form
         // range because assigning a NumericUpDown Value outside Minimum..Maximum throws.
         if (currentRealm > 0 && markerKBox.Value != currentRealm)
         {
-            var safeKingdom = (decimal)Math.Max((int)markerKBox.Minimum, Math.Min((int)markerKBox.Maximum, currentRealm));
-            markerKBox.Value = safeKingdom;
+            markerKBox.Value = Math.Max((int)markerKBox.Minimum, Math.Min((int)markerKBox.Maximum, currentRealm));
         }
         var rows = FilteredMarkets()
             .Select(m => new MarketRow
