@@ -620,7 +620,7 @@ namespace WelteTix
 
                 var commandHeader = packets[0] as List<object>;
                 var payload = packets[1] as List<object>;
-                if (commandHeader == null || commandHeader.Count < 2 || ToLong(commandHeader[0]) != 312)
+                if (commandHeader == null || commandHeader.Count < 2 || ToLong(commandHeader[0]) != StateInputInspector.StateCommand)
                     return false;
                 if (payload == null || payload.Count < 2)
                     return false;
@@ -771,7 +771,7 @@ namespace WelteTix
                 {
                     if (info.Seq.HasValue && info.Seq.Value > this.maxObservedSeq)
                         this.maxObservedSeq = info.Seq.Value;
-                    if (info.Command == 312)
+                    if (info.Command == StateInputInspector.StateCommand)
                     {
                         this.lastBrowserStateAt = DateTime.Now;
                         this.lastBrowserStateRealm = ParseRealmFromUrl(url);
